@@ -98,7 +98,7 @@ internal sealed class AuditRules
         // Floor of 20 characters. With a maximum of 100, a 150-character value becomes its first
         // 100 characters plus "…".
         var max = Math.Max(20, Options.MaxValueLength);
-        return text.Length <= max ? text : string.Concat(text.AsSpan(0, max)) + "…";
+        return text.Length <= max ? text : string.Concat(text.AsSpan(0, max), "…");
     }
 
     private (bool Ignored, string Name, IReadOnlyList<string> NameProperties) Entity(IReadOnlyEntityType type) =>

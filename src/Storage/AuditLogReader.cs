@@ -114,15 +114,15 @@ internal sealed class AuditLogReader : IAuditLogReader
 
         var total = groups.Sum(g => g.Count);
         return new AuditLogSummary(
-            Total: total,
-            DataChanges: Sum((c, _, _) => c == "data"),
+            Entries: total,
+            Changes: Sum((c, _, _) => c == "data"),
             Created: Sum((c, a, _) => c == "data" && a == "created"),
             Updated: Sum((c, a, _) => c == "data" && a == "updated"),
             Deleted: Sum((c, a, _) => c == "data" && a == "deleted"),
-            DataOperations: dataChanges,
+            Saves: dataChanges,
             Events: Sum((c, _, _) => c == "event"),
-            Http: Sum((c, _, _) => c == "http"),
-            Failures: Sum((c, _, ok) => c != "data" && !ok),
+            Requests: Sum((c, _, _) => c == "http"),
+            Refused: Sum((c, _, ok) => c != "data" && !ok),
             TopActors: actors);
     }
 
