@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -55,6 +56,8 @@ public static class AuditLogServiceCollectionExtensions
         // TryAddEnumerable stops a second AddAuditLog call from starting a second background
         // writer.
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IHostedService, AuditBackgroundWriter>());
+        // Puts the HTTP capture into an ASP.NET Core app's pipeline by itself.
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<IStartupFilter, AuditHttpStartupFilter>());
 
         return new AuditLogBuilder(services);
     }
