@@ -53,6 +53,13 @@ public sealed class DataChangeTests
             db.SaveChanges();
             tx.Rollback();
         }
+        // Disposed without a commit or rollback, the tracker cleared as a pooled context's is: its rows go with it.
+        db.ChangeTracker.Clear();
+        using (db.Database.BeginTransaction())
+        {
+            db.Orders.Add(new Order { Title = "Abandoned" });
+            db.SaveChanges();
+        }
         await using (var tx = await db.Database.BeginTransactionAsync())
         {
             db.Notes.Add(new Note { Text = "after" });

@@ -113,6 +113,38 @@ public sealed partial class AuditSaveChangesInterceptor : ISaveChangesIntercepto
     // dispatching there would land the rows even when the caller rolls the work back.
     // They wait here for the transaction to end instead.
 
+    /// <summary>
+    /// A context holds one transaction at a time, so rows still waiting when another starts or is
+    /// used belong to one disposed without a commit or rollback, which raises no event: forgotten.
+    /// </summary>
+    public DbTransaction TransactionStarted(
+        DbConnection connection, TransactionEndEventData eventData, DbTransaction result)
+    {
+        TakeAwaiting(eventData.Context);
+        return result;
+    }
+
+    public ValueTask<DbTransaction> TransactionStartedAsync(
+        DbConnection connection, TransactionEndEventData eventData, DbTransaction result, CancellationToken cancellationToken = default)
+    {
+        TakeAwaiting(eventData.Context);
+        return ValueTask.FromResult(result);
+    }
+
+    public DbTransaction TransactionUsed(
+        DbConnection connection, TransactionEventData eventData, DbTransaction result)
+    {
+        TakeAwaiting(eventData.Context);
+        return result;
+    }
+
+    public ValueTask<DbTransaction> TransactionUsedAsync(
+        DbConnection connection, TransactionEventData eventData, DbTransaction result, CancellationToken cancellationToken = default)
+    {
+        TakeAwaiting(eventData.Context);
+        return ValueTask.FromResult(result);
+    }
+
     /// <summary>Hands on the rows of a save that committed inside its transaction.</summary>
     public void TransactionCommitted(DbTransaction transaction, TransactionEndEventData eventData)
     {
