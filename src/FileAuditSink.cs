@@ -67,9 +67,10 @@ internal sealed class FileAuditSink : IPrunableAuditSink
         // By the day the file was last written, which is the day of the entries it holds.
         var cutoff = _time.GetUtcNow().UtcDateTime.AddDays(-options.RetainedDays);
         var removed = 0;
-        // The pattern matches every service's audit files in the directory, not only this
-        // service's.
-        foreach (var path in Directory.EnumerateFiles(options.Directory, "*-audit-*.jsonl"))
+        // Only this service's files match, so services sharing the directory each keep theirs for
+        // their own retention.
+        foreach (var path in Directory.EnumerateFiles(options.Directory,
+                     Safe(ServiceNames.Resolve(_options.CurrentValue)) + "-audit-*.jsonl"))
         {
             // With RetainedDays 7, a file last written more than 7×24 hours ago is deleted.
             if (File.GetLastWriteTimeUtc(path) < cutoff)

@@ -122,9 +122,14 @@ public sealed class WritingTests
         Assert.Equal(("A", new AuditPropertyChange("Title", "x", "y", true)), (first.Action, Assert.Single(first.Changes)));
 
         Assert.Equal(0, await host.Store("file").PruneAsync(default));
-        File.SetLastWriteTimeUtc(path, new DateTime(2026, 11, 20, 0, 0, 0, DateTimeKind.Utc));
+        // Another service's file in the same directory is left to that service's own pruning.
+        var other = Path.Combine(directory, "billing-audit-20261120.jsonl");
+        File.WriteAllText(other, "");
+        foreach (var old in new[] { path, other })
+            File.SetLastWriteTimeUtc(old, new DateTime(2026, 11, 20, 0, 0, 0, DateTimeKind.Utc));
         Assert.Equal(1, await host.Store("file").PruneAsync(default));
         Assert.False(File.Exists(path));
+        Assert.True(File.Exists(other));
     }
 
     [Fact]
