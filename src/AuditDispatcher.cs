@@ -26,14 +26,16 @@ internal sealed class AuditDispatcher(
         }
 
         // Entries survive losing the http request, so the caller cancelling itself does not drop them.
+        var queued = 0;
         try
         {
             // Waits while the queue is full instead of dropping the entry.
-            foreach (var entry in entries) await queue.EnqueueAsync(entry);
+            for (; queued < entries.Count; queued++) await queue.EnqueueAsync(entries[queued]);
         }
         catch (ChannelClosedException)
         {
-            await pipeline.WriteAsync(entries, CancellationToken.None); // shutdown started mid-flight
+            // Shutdown started mid-flight: the writer drains what was queued, the rest is written here.
+            await pipeline.WriteAsync(entries.Skip(queued).ToList(), CancellationToken.None);
         }
     }
 
@@ -51,12 +53,14 @@ internal sealed class AuditDispatcher(
             return;
         }
 
+        var queued = 0;
         try
         {
             // After Complete, TryEnqueue returns false and EnqueueAsync throws
             // ChannelClosedException, which leads to the inline write below.
-            foreach (var entry in entries)
+            for (; queued < entries.Count; queued++)
             {
+                var entry = entries[queued];
                 // Fast path: queue has room, no task allocated.
                 if (queue.TryEnqueue(entry)) continue;
 
@@ -66,8 +70,9 @@ internal sealed class AuditDispatcher(
         }
         catch (ChannelClosedException)
         {
-            // Shutdown started mid-save; persist inline rather than drop the record.
-            pipeline.WriteAsync(entries, CancellationToken.None).GetAwaiter().GetResult();
+            // Shutdown started mid-save; persist the entries not yet queued inline rather than drop
+            // them. The writer drains those queued before the close.
+            pipeline.WriteAsync(entries.Skip(queued).ToList(), CancellationToken.None).GetAwaiter().GetResult();
         }
     }
 }
