@@ -45,14 +45,14 @@ public static class AuditModelBuilderExtensions
             b.HasKey(e => e.Id);
             b.Property(e => e.Id).ValueGeneratedOnAdd();
 
-            b.Property(e => e.ServiceName).HasMaxLength(100).IsRequired();
-            b.Property(e => e.Category).HasMaxLength(20).IsRequired();
-            b.Property(e => e.Action).HasMaxLength(300).IsRequired();
-            b.Property(e => e.EntityType).HasMaxLength(200);
-            b.Property(e => e.TableName).HasMaxLength(200);
-            b.Property(e => e.EntityId).HasMaxLength(450);
-            b.Property(e => e.EntityName).HasMaxLength(300);
-            b.Property(e => e.Description).HasMaxLength(2000);
+            b.Property(e => e.ServiceName).HasMaxLength(AuditColumns.ServiceName).IsRequired();
+            b.Property(e => e.Category).HasMaxLength(AuditColumns.Category).IsRequired();
+            b.Property(e => e.Action).HasMaxLength(AuditColumns.Action).IsRequired();
+            b.Property(e => e.EntityType).HasMaxLength(AuditColumns.EntityType);
+            b.Property(e => e.TableName).HasMaxLength(AuditColumns.TableName);
+            b.Property(e => e.EntityId).HasMaxLength(AuditColumns.EntityId);
+            b.Property(e => e.EntityName).HasMaxLength(AuditColumns.EntityName);
+            b.Property(e => e.Description).HasMaxLength(AuditColumns.Description);
 
             // The comparer snapshots by serializing and deserializing, which makes a deep copy.
             // Adding or editing items inside the same list instance then still counts as a change
@@ -60,18 +60,18 @@ public static class AuditModelBuilderExtensions
             b.Property(e => e.Changes).HasConversion(changes, Comparer<List<AuditPropertyChange>>()).IsRequired();
             b.Property(e => e.Metadata).HasConversion(metadata, Comparer<Dictionary<string, string>>()).IsRequired();
 
-            b.Property(e => e.ActorId).HasMaxLength(450);
-            b.Property(e => e.ActorName).HasMaxLength(256);
-            b.Property(e => e.ActorType).HasMaxLength(20);
-            b.Property(e => e.ClientId).HasMaxLength(200);
-            b.Property(e => e.CompanyId).HasMaxLength(64);
-            b.Property(e => e.BranchId).HasMaxLength(64);
-            b.Property(e => e.IpAddress).HasMaxLength(64);
-            b.Property(e => e.UserAgent).HasMaxLength(512);
-            b.Property(e => e.HttpMethod).HasMaxLength(10);
-            b.Property(e => e.Path).HasMaxLength(1000);
-            b.Property(e => e.TraceId).HasMaxLength(64);
-            b.Property(e => e.OperationId).HasMaxLength(64);
+            b.Property(e => e.ActorId).HasMaxLength(AuditColumns.ActorId);
+            b.Property(e => e.ActorName).HasMaxLength(AuditColumns.ActorName);
+            b.Property(e => e.ActorType).HasMaxLength(AuditColumns.ActorType);
+            b.Property(e => e.ClientId).HasMaxLength(AuditColumns.ClientId);
+            b.Property(e => e.CompanyId).HasMaxLength(AuditColumns.CompanyId);
+            b.Property(e => e.BranchId).HasMaxLength(AuditColumns.BranchId);
+            b.Property(e => e.IpAddress).HasMaxLength(AuditColumns.IpAddress);
+            b.Property(e => e.UserAgent).HasMaxLength(AuditColumns.UserAgent);
+            b.Property(e => e.HttpMethod).HasMaxLength(AuditColumns.HttpMethod);
+            b.Property(e => e.Path).HasMaxLength(AuditColumns.Path);
+            b.Property(e => e.TraceId).HasMaxLength(AuditColumns.TraceId);
+            b.Property(e => e.OperationId).HasMaxLength(AuditColumns.OperationId);
 
             // The few indexes this table earns — they're what keep the apps' timeline and
             // trace queries off a scan; everything extra just taxes the writer.
