@@ -112,9 +112,8 @@ internal sealed class AuditLogReader : IAuditLogReader
             }));
         }
 
-        var total = groups.Sum(g => g.Count);
         return new AuditLogSummary(
-            Entries: total,
+            Entries: groups.Sum(g => g.Count),
             Changes: Sum((c, _, _) => c == "data"),
             Created: Sum((c, a, _) => c == "data" && a == "created"),
             Updated: Sum((c, a, _) => c == "data" && a == "updated"),

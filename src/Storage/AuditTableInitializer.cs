@@ -42,7 +42,7 @@ internal sealed partial class AuditTableInitializer(IDbContextFactory<AuditDbCon
             await using var context = await contexts.CreateDbContextAsync(ct);
 
             // Only relational providers supply this creator.
-            var creator = ((IInfrastructure<IServiceProvider>)context).GetService<IRelationalDatabaseCreator>();
+            var creator = context.GetService<IRelationalDatabaseCreator>();
 
             // Tables can't be created against a database that doesn't exist yet. Only creates what is missing and
             // touches neither the schema nor the migration history.
