@@ -1,5 +1,3 @@
-using Microsoft.EntityFrameworkCore;
-
 namespace Calravex.AuditLog.Storage;
 
 // Column widths, one place: the model and the database-backed sink cut to the same numbers —

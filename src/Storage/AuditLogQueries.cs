@@ -1,7 +1,4 @@
-using Microsoft.EntityFrameworkCore;
 namespace Calravex.AuditLog.Storage;
-
-using System.Linq.Expressions;
 
 /// <summary>What the audit screens filter by.</summary>
 public sealed class AuditLogQuery

@@ -1,13 +1,9 @@
 using Microsoft.EntityFrameworkCore;
-using Calravex.AuditLog.Storage;
 namespace Calravex.AuditLog.Storage;
 
 using Microsoft.EntityFrameworkCore.ChangeTracking;
-using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using System.Collections.Generic;
-using System.Linq;
-using System.Linq.Expressions;
 using System.Text.Json;
 
 /// <summary>
